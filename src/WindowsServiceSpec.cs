@@ -1,0 +1,3 @@
+namespace IntegracaoMix.Setup;
+
+internal record WindowsServiceSpec(string Name, string DisplayName, string Description);
