@@ -171,12 +171,17 @@ internal class Program
             StopExistingServices(installedBackendRoot);
             DeleteRegisteredServices();
             RemoveShortcuts();
+            // A running app holds its files, so it is stopped before its folder is deleted.
+            StopRunningApp(installedAppRoot);
             TryDeleteDirectory(installedAppRoot);
             DeleteSubKeyTree(Registry.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\IntegracaoMix");
             DeleteSubKeyTree(Registry.LocalMachine, "SOFTWARE\\IntegracaoMix");
+            Console.WriteLine("IntegracaoMix removido.");
+            Pause();
 
             // The running executable and backendRoot cannot be deleted by this process. A detached
-            // cmd waits about two seconds for this process to exit and then removes both.
+            // cmd, started after the final Enter, waits about two seconds for this process to exit
+            // and then removes both.
             var currentExecutable = CurrentExecutablePath();
             var cleanupArguments = "/C timeout /t 2 >nul & rmdir /S /Q " + Quote(installedBackendRoot)
                 + " & del /F /Q " + Quote(currentExecutable);
@@ -185,9 +190,6 @@ internal class Program
                 CreateNoWindow = true,
                 UseShellExecute = false,
             });
-
-            Console.WriteLine("IntegracaoMix removido.");
-            Pause();
         }
 
         void RemoveShortcuts()
@@ -587,8 +589,8 @@ internal class Program
         Directory.CreateDirectory(Path.GetDirectoryName(settingsPath)!);
         if (File.Exists(settingsPath))
         {
-            // An existing file that equals the backup byte for byte counts as already restored.
-            // Any difference aborts so neither version is overwritten.
+            // An existing file that equals the backup byte for byte counts as already restored, and
+            // the backup is removed. Any difference aborts so neither version is overwritten.
             if (!SHA256.HashData(File.ReadAllBytes(settingsPath)).SequenceEqual(SHA256.HashData(File.ReadAllBytes(preservedPath))))
             {
                 throw new InvalidOperationException(
@@ -596,10 +598,12 @@ internal class Program
                     "O original e o backup foram preservados; confira antes de iniciar os serviços.");
             }
 
+            File.Delete(preservedPath);
             return;
         }
 
         File.Copy(preservedPath, settingsPath, overwrite: false);
+        File.Delete(preservedPath);
     }
 
     /// <summary>
@@ -788,9 +792,13 @@ internal class Program
         }
     }
 
+    /// <summary>
+    /// cmd /C strips the first and the last quote of the command line that follows it, so the
+    /// quoted script and its arguments are wrapped in one more pair of quotes for it to strip.
+    /// </summary>
     internal static void RunScript(string script, string arguments, bool wait, bool ignoreErrors = false)
     {
-        Run("cmd.exe", "/C " + Quote(script) + " " + arguments, wait, ignoreErrors);
+        Run("cmd.exe", "/C \"" + Quote(script) + " " + arguments + "\"", wait, ignoreErrors);
     }
 
     /// <summary>

@@ -35,6 +35,7 @@ public sealed class InstallStepTests : IDisposable
         Program.RestorePreviousMonitorSettings(root, backup);
         Assert.Equal("{\"porta\":1}", File.ReadAllText(SettingsPath));
 
+        Write(backup, "{\"porta\":1}");
         File.WriteAllText(SettingsPath, "{\"porta\":2}");
         Assert.Throws<InvalidOperationException>(() => Program.RestorePreviousMonitorSettings(root, backup));
         Assert.Equal("{\"porta\":2}", File.ReadAllText(SettingsPath));
