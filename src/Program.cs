@@ -115,7 +115,7 @@ internal class Program
             // Must run after every file under backendRoot is written. Inherited rules are replaced
             // so only SYSTEM and Administrators keep full control, and the installing user gets
             // read and execute only.
-            WriteDefaultServiceOwners(backendRoot);
+            ProtectBackendRoot(backendRoot);
             WriteRegistry(appRoot, backendRoot, ref state);
             WriteShortcuts(appRoot, backendRoot, desktop);
             // Services are deleted and created again so binPath, display name and start mode
@@ -501,7 +501,7 @@ internal class Program
         new FileInfo(tokenPath).SetAccessControl(security);
     }
 
-    internal static void WriteDefaultServiceOwners(string backendRoot)
+    internal static void ProtectBackendRoot(string backendRoot)
     {
         var security = new DirectorySecurity();
         security.SetAccessRuleProtection(true, preserveInheritance: false);
