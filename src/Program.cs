@@ -88,7 +88,7 @@ internal class Program
             // is replaced, because running processes would hold locks on the files being deleted
             // or overwritten.
             StopExistingServices(backendRoot);
-            StopScheduledTasks();
+            DeleteScheduledTasks();
             // Copies the existing monitor settings aside before the services folder is replaced.
             // It throws if a leftover backup from an interrupted run exists and the live file is
             // gone, so that backup is never silently lost.
@@ -167,7 +167,7 @@ internal class Program
                 return;
             }
 
-            StopScheduledTasks();
+            DeleteScheduledTasks();
             StopExistingServices(installedBackendRoot);
             DeleteRegisteredServices();
             RemoveShortcuts();
@@ -669,7 +669,7 @@ internal class Program
         }
     }
 
-    internal static void StopScheduledTasks()
+    internal static void DeleteScheduledTasks()
     {
         // The old startup and watchdog tasks are deleted, not just ended, so they cannot restart
         // back ends while files are replaced.
