@@ -643,7 +643,7 @@ internal class Program
     /// New and legacy services are stopped in the reverse of their start order. Stop failures, such
     /// as a service that does not exist, are ignored.
     /// </summary>
-    internal static void StopServicesBeforeInstall()
+    internal static void StopServices()
     {
         foreach (var service in Services().Reverse())
         {
@@ -679,7 +679,7 @@ internal class Program
 
     internal static void StopExistingServices(string backendRoot)
     {
-        StopServicesBeforeInstall();
+        StopServices();
         var stopScript = Path.Combine(backendRoot, "tools", "Stop-AllBackends.cmd");
         if (File.Exists(stopScript))
         {
