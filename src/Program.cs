@@ -459,8 +459,7 @@ internal class Program
             FileSystemRights.FullControl,
             AccessControlType.Allow));
 
-        var file = new FileInfo(path);
-        file.SetAccessControl(security);
+        new FileInfo(path).SetAccessControl(security);
     }
 
     internal static void WriteLocalControlToken(string backendRoot)
